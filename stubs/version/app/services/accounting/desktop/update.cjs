@@ -19,12 +19,12 @@ function change(edit) {
 if (args.includes('--confirm')) {
     log('confirm ' + change((current) => { current.pending = false; }).version);
 } else if (args.includes('--rollback')) {
-    const current = change((current) => {
+    const version = change((current) => {
         current.version = current.previous;
         current.pending = false;
         delete current.previous;
-    });
-    log('rollback to ' + current.version + ': ' + option('--reason'));
+    }).version;
+    log('rollback to ' + version + ': ' + option('--reason'));
 } else if (args.includes('--check')) {
     const settings = JSON.parse(fs.readFileSync(path.join(__dirname, 'desktop.json'), 'utf8'));
     fetch(settings.updateManifestUrl)
