@@ -40,7 +40,12 @@ public class JobTests : IDisposable
 
     private string Desktop(string version, string file)
     {
-        return InRoot("versions/" + version + "/app/services/accounting/desktop/" + file);
+        return DesktopRuntime.Script(DesktopRuntime.VersionDir(root, version), file);
+    }
+
+    private string Node(string version)
+    {
+        return DesktopRuntime.Node(DesktopRuntime.VersionDir(root, version));
     }
 
     private static string ServedVersion(int port)
@@ -60,7 +65,7 @@ public class JobTests : IDisposable
     {
         Install("1.0.0", 42101);
         Assert.Equal(0, Start("--check"));
-        File.Delete(InRoot("versions/1.0.0/runtime/node.exe"));
+        File.Delete(Node("1.0.0"));
         Assert.Equal(11, Start("--check"));
         Directory.Delete(InRoot("browser"), true);
         Assert.Equal(10, Start("--check"));
@@ -74,7 +79,7 @@ public class JobTests : IDisposable
         Assert.Equal(0, Start("--client-only"));
         Assert.Equal("1.0.0", ServedVersion(42102));
         DesktopRuntime.Shutdown(42102, root);
-        File.Delete(InRoot("versions/1.0.0/runtime/node.exe"));
+        File.Delete(Node("1.0.0"));
         Assert.Equal(30, Start("--client-only"));
         File.Delete(InRoot("current.json"));
         Assert.Equal(31, Start("--client-only"));
