@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 
@@ -16,9 +17,9 @@ internal static class BrowserHost
     /// </summary>
     internal static string[] CandidatePaths()
     {
-        string programFiles = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles);
-        string programFilesX86 = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFilesX86);
-        string localAppData = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
+        string programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+        string programFilesX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
+        string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         return new string[]
         {
             Path.Combine(programFiles, @"Google\Chrome\Application\chrome.exe"),
@@ -31,7 +32,7 @@ internal static class BrowserHost
     }
 
     /// <summary>First candidate that is an absolute path to an existing file.</summary>
-    internal static string FindBrowser(string[] candidates, System.Func<string, bool> exists)
+    internal static string FindBrowser(string[] candidates, Func<string, bool> exists)
     {
         foreach (string candidate in candidates)
         {

@@ -18,7 +18,7 @@ using System.Windows.Forms;
 /// </summary>
 internal static class Program
 {
-    [STAThreadAttribute]
+    [STAThread]
     private static int Main(string[] args)
     {
         string browser = BrowserHost.FindBrowser(BrowserHost.CandidatePaths(), File.Exists);
