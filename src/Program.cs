@@ -98,7 +98,7 @@ internal static class Program
         }
         try
         {
-            using (Process process = Process.Start(BrowserHost.StartInfo(browser, url)))
+            using (Process.Start(BrowserHost.StartInfo(browser, url)))
             {
                 return 0;
             }
