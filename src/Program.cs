@@ -22,17 +22,17 @@ internal static class Program
     private static int Main(string[] args)
     {
         string browser = BrowserHost.FindBrowser(BrowserHost.CandidatePaths(), File.Exists);
-        // The trailing separator is trimmed, so Quote(app) never ends in a backslash that would
+        // The trailing separator is trimmed, so Quote(installRoot) never ends in a backslash that would
         // escape its closing quote.
-        string app = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
-        Dictionary<string, object> current = DesktopRuntime.ReadJson(Path.Combine(app, "current.json"));
+        string installRoot = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+        Dictionary<string, object> current = DesktopRuntime.ReadJson(Path.Combine(installRoot, "current.json"));
         string version = DesktopRuntime.ValidVersion(DesktopRuntime.Text(current, "version"));
 
         // --check starts nothing; an install with no version passes as long as a browser exists.
         if (args.Length == 1 && args[0] == "--check")
         {
             if (browser == null) return 10;
-            if (version != null && !File.Exists(DesktopRuntime.Node(DesktopRuntime.VersionDir(app, version)))) return 11;
+            if (version != null && !File.Exists(DesktopRuntime.Node(DesktopRuntime.VersionDir(installRoot, version)))) return 11;
             return 0;
         }
 
@@ -41,19 +41,19 @@ internal static class Program
         string url = BrowserHost.AppUrl;
         if (version != null)
         {
-            string versionDir = DesktopRuntime.VersionDir(app, version);
+            string versionDir = DesktopRuntime.VersionDir(installRoot, version);
             int port = DesktopRuntime.Port(versionDir);
             bool healthy = DesktopRuntime.StartClient(versionDir, port, version);
             bool pending = DesktopRuntime.Text(current, "pending") == "True";
             string previous = DesktopRuntime.ValidVersion(DesktopRuntime.Text(current, "previous"));
             // Rollback runs only for an unconfirmed update whose previous version directory still
             // exists; otherwise the failure is reported below.
-            if (!healthy && pending && previous != null && Directory.Exists(DesktopRuntime.VersionDir(app, previous)))
+            if (!healthy && pending && previous != null && Directory.Exists(DesktopRuntime.VersionDir(installRoot, previous)))
             {
-                string previousDir = DesktopRuntime.VersionDir(app, previous);
+                string previousDir = DesktopRuntime.VersionDir(installRoot, previous);
                 // The rollback uses the previous version's update script, because the new
                 // version's runtime just failed to start.
-                DesktopRuntime.RunNode(previousDir, "update.cjs", "--install-root " + DesktopRuntime.Quote(app) + " --rollback --reason \"client did not start\"", true);
+                DesktopRuntime.RunNode(previousDir, "update.cjs", "--install-root " + DesktopRuntime.Quote(installRoot) + " --rollback --reason \"client did not start\"", true);
                 // The port is read again because the previous version's desktop.json may name a
                 // different one.
                 versionDir = previousDir; port = DesktopRuntime.Port(versionDir);
@@ -66,7 +66,7 @@ internal static class Program
             {
                 // A pending update is confirmed only after its client has reported healthy with
                 // the expected version.
-                DesktopRuntime.RunNode(versionDir, "update.cjs", "--install-root " + DesktopRuntime.Quote(app) + " --confirm", true);
+                DesktopRuntime.RunNode(versionDir, "update.cjs", "--install-root " + DesktopRuntime.Quote(installRoot) + " --confirm", true);
             }
             if (clientOnly)
             {
@@ -81,7 +81,7 @@ internal static class Program
                 {
                     // The update check runs without waiting, and a failed start is ignored so the
                     // browser still opens.
-                    try { DesktopRuntime.RunNode(versionDir, "update.cjs", "--install-root " + DesktopRuntime.Quote(app) + " --check", false); }
+                    try { DesktopRuntime.RunNode(versionDir, "update.cjs", "--install-root " + DesktopRuntime.Quote(installRoot) + " --check", false); }
                     catch (Win32Exception) { }
                 }
             }
