@@ -19,7 +19,7 @@ internal static class DesktopRuntime
     /// Anchored and made only of digits and dots, so a version accepted here cannot add separators
     /// or ".." when it is joined into a path such as "versions\1.2.3".
     /// </summary>
-    private static readonly Regex Version = new Regex(@"^\d{1,4}\.\d{1,4}\.\d{1,6}$");
+    private static readonly Regex VersionPattern = new Regex(@"^\d{1,4}\.\d{1,4}\.\d{1,6}$");
     private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
 
     internal static Dictionary<string, object> ReadJson(string file)
@@ -45,7 +45,7 @@ internal static class DesktopRuntime
 
     internal static string ValidVersion(string value)
     {
-        return value != null && Version.IsMatch(value) ? value : null;
+        return value != null && VersionPattern.IsMatch(value) ? value : null;
     }
 
     internal static string VersionDir(string root, string version)
