@@ -74,7 +74,7 @@ internal static class DesktopRuntime
 
     internal static string AppUrl(int port)
     {
-        return "https://alnorix.example/?alnorixApp=desktop&alnorixLocal=" + port;
+        return BrowserHost.AppUrl + "&alnorixLocal=" + port;
     }
 
     internal static string Quote(string value)
